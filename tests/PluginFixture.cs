@@ -19,9 +19,8 @@ public sealed class PluginFixture
         Directory.CreateDirectory(Paths.ConfigPath);
         File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"),
             "[Spawn]\nSpawnDelaySeconds = 3\n\n[Effects]\n# Out of range: clamped to 2.\nVolume = 5\n");
-        LoadLog = Capture(() => Host.LoadPlugin());
-        // The sounds load over the next frames.
-        Host.Run(1f);
+        // The sounds load over the frames after Awake.
+        LoadLog = Capture(() => { Host.LoadPlugin(); Host.Run(1f); });
     }
 
     public static string Capture(Action action)
