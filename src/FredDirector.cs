@@ -108,7 +108,7 @@ internal sealed class FredDirector : MonoBehaviour
         _e = null; _agent = null; _target = null; _prey = _killPrey = null;
         _jumping = _offMesh = false;
         _rolled = _active = false;
-        _levelTime = 0f;
+        _levelTime = _grace = _stagger = 0f;
         _meter.Clear(); _hitCd.Clear();
 
         _points.Clear();
