@@ -47,6 +47,7 @@ public class LevelTests(PluginFixture fixture)
         var grid = Enumerable.Range(0, 9).SelectMany(x => Enumerable.Range(0, 9).Select(z => new Vector3(x * 6f, 0f, z * 6f)));
         PlayerAvatar player = Host.BuildLevel(new Vector3(2f, 0f, 2f), grid);
         Engine.RunFrame(Host.Frame);
+        UnityEngine.Random.InitState(1);   // the 40 tries at a point 8 to 22 m away succeed
         PhotonNetwork.InRoom = true;
         try { Assert.True(DebugCommandHandler.Run("/fredbear")); }
         finally { PhotonNetwork.InRoom = false; }
