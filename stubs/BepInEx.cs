@@ -24,9 +24,8 @@ namespace BepInEx
     public sealed class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        // The loader here loads the one plugin; dependencies are not resolved.
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }
     }
 
     public sealed class PluginInfo
@@ -95,7 +94,7 @@ namespace BepInEx.Configuration
         /// <summary>A value in the file wins over the default; both are clamped to the acceptable range.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            var entry = new ConfigEntry<T>(defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(configDescription);
             entry.Value = _values.TryGetValue((section, key), out string text)
                 ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
             return entry;
@@ -108,8 +107,7 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T>
     {
         T _value;
-        internal ConfigEntry(T defaultValue, ConfigDescription description) { DefaultValue = defaultValue; Description = description; }
-        public T DefaultValue { get; }
+        internal ConfigEntry(ConfigDescription description) { Description = description; }
         public ConfigDescription Description { get; }
         public T Value
         {

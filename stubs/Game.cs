@@ -153,17 +153,15 @@ public static class DebugCommandHandler
 
     public sealed class ChatCommand
     {
+        // Descriptions, suggestions and debug-only flags serve the game's chat box, which is not here.
         public ChatCommand(string name, string description, Action<bool, string[]> execute,
             Func<bool, string, string[], List<string>> suggest, Func<bool> isEnabled, bool debugOnly)
         {
-            Name = name; Description = description; Execute = execute; Suggest = suggest; IsEnabled = isEnabled; DebugOnly = debugOnly;
+            Name = name; Execute = execute; IsEnabled = isEnabled;
         }
         public string Name { get; }
-        public string Description { get; }
         public Action<bool, string[]> Execute { get; }
-        public Func<bool, string, string[], List<string>> Suggest { get; }
         public Func<bool> IsEnabled { get; }
-        public bool DebugOnly { get; }
     }
 
     /// <summary>Runs a typed chat line; false when it names no enabled command.</summary>

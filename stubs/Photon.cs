@@ -23,7 +23,7 @@ namespace ExitGames.Client.Photon
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { Others }
 
     public sealed class RaiseEventOptions
     {

@@ -130,7 +130,6 @@ public sealed class GameObject : Object
     }
 
     public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
-    public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
 }
 

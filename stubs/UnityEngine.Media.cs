@@ -97,7 +97,6 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => _properties[name] = value;
         public Texture GetTexture(string name) => _properties.GetValueOrDefault(name) as Texture;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public enum TextureFormat { RGBA32 = 4 }
@@ -129,8 +128,8 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Spot, Point }
+    public enum LightShadows { None }
 
     public sealed class Light : Behaviour
     {

@@ -10,7 +10,7 @@ public sealed class UnityWebRequestAsyncOperation : AsyncOperation { }
 
 public sealed class UnityWebRequest : IDisposable
 {
-    public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+    public enum Result { InProgress, Success, ConnectionError, DataProcessingError }
 
     readonly string _uri;
     internal AudioClip Clip;

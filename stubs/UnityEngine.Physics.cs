@@ -18,14 +18,12 @@ public static class LayerMask
 public struct RaycastHit
 {
     public Vector3 point;
-    public float distance;
     public Collider collider;
     public Transform transform => collider.transform;
 }
 
 public abstract class Collider : Component
 {
-    public bool enabled { get; set; } = true;
     public bool isTrigger { get; set; }
     public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     public abstract Bounds bounds { get; }
@@ -72,7 +70,7 @@ public static class Physics
     static readonly HashSet<(Collider, Collider)> Touching = new();
 
     static IEnumerable<Collider> Live() =>
-        Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Where(c => c.enabled);
+        Object.FindObjectsByType<Collider>(FindObjectsSortMode.None);
 
     /// <summary>The nearest collider in the layer mask that the ray enters within maxDistance.</summary>
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
@@ -88,7 +86,7 @@ public static class Physics
             if (c.bounds.IntersectRay(origin, dir, out float d) && d <= best)
             {
                 best = d;
-                hitInfo = new RaycastHit { point = origin + dir * d, distance = d, collider = c };
+                hitInfo = new RaycastHit { point = origin + dir * d, collider = c };
             }
         }
         return hitInfo.collider != null;

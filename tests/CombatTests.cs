@@ -8,7 +8,7 @@ using Xunit;
 namespace NightmareFredbear.Tests;
 
 [Collection("Plugin")]
-public class CombatTests(PluginFixture fixture)
+public class CombatTests
 {
     static readonly Vector3 Spot = new(0f, 0f, 10f), FarAway = new(0f, 0f, -40f);
 

@@ -4,7 +4,7 @@ using Xunit;
 namespace NightmareFredbear.Tests;
 
 [Collection("Plugin")]
-public class HuntTests(PluginFixture fixture)
+public class HuntTests
 {
     static readonly Vector3 Spot = new(0f, 0f, 10f);
 

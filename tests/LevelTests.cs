@@ -7,7 +7,7 @@ using Xunit;
 namespace NightmareFredbear.Tests;
 
 [Collection("Plugin")]
-public class LevelTests(PluginFixture fixture)
+public class LevelTests
 {
     [Fact]
     public void HeAppearsAfterTheDelayAtTheFarthestPointAndANewLevelResetsHim()

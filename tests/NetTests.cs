@@ -8,7 +8,7 @@ using Xunit;
 namespace NightmareFredbear.Tests;
 
 [Collection("Plugin")]
-public class NetTests(PluginFixture fixture)
+public class NetTests
 {
     const string State = "NightmareFredbear_State_v1", Kill = "NightmareFredbear_Kill_v1";
     static readonly Vector3 Spot = new(0f, 0f, 10f);
