@@ -25,6 +25,11 @@ public class HuntTests
             World.RunUntil(() => player.deadSet, 2f);
             Assert.Equal(instantKill, player.deadSet);
             Assert.Equal(instantKill ? 0 : 100, player.playerHealth.health);
+
+            // The grace after a kill belongs to its level: in the next one he sees at once.
+            Assert.NotEqual(float.MaxValue, Until(FredState.Patrol, 2f));
+            World.Spawn(Spot);
+            Assert.InRange(Until(FredState.Aggro, 1f), 0.3f, 0.7f);
         }
         finally { Plugin.InstantKill.Value = true; }
     }
