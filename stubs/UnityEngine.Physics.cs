@@ -98,14 +98,14 @@ public static class Physics
         foreach (Rigidbody rb in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None))
             if (!rb.isKinematic) rb.transform.position += rb.linearVelocity * dt;
 
-        var cols = Live().Select(c => (c, b: c.bounds)).ToList();
+        var cols = Live().Select(c => (c, b: c.bounds, body: c.attachedRigidbody != null)).ToList();
         var now = new HashSet<(Collider, Collider)>();
         for (int i = 0; i < cols.Count; i++)
             for (int j = i + 1; j < cols.Count; j++)
             {
                 var (a, b) = (cols[i].c, cols[j].c);
                 if (!(a.isTrigger || b.isTrigger) || a.gameObject == b.gameObject) continue;
-                if (a.attachedRigidbody == null && b.attachedRigidbody == null) continue;
+                if (!cols[i].body && !cols[j].body) continue;
                 if (!cols[i].b.Intersects(cols[j].b)) continue;
                 now.Add((a, b));
                 if (Touching.Contains((a, b))) continue;
