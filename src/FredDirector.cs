@@ -305,8 +305,8 @@ internal sealed class FredDirector : MonoBehaviour
         // While airborne, nothing else ticks, not even _stateTime, stagger or senses.
         if (_jumping) { JumpStep(dt); return; }
         // Off the navmesh outside a chase or kill, he leaps straight down. During a chase,
-        // ChaseMove glides instead.
-        if (_offMesh && _e.State != FredState.Chase && _e.State != FredState.Kill) JumpDown(_e.transform.position);
+        // ChaseMove glides instead. Once the leap starts, the rest of the frame waits for it.
+        if (_offMesh && _e.State != FredState.Chase && _e.State != FredState.Kill) { JumpDown(_e.transform.position); if (_jumping) return; }
 
         _stateTime += dt;
         _grace -= dt;
@@ -370,13 +370,13 @@ internal sealed class FredDirector : MonoBehaviour
                 // This exponential factor makes the turn independent of frame rate. At 60 fps it
                 // is about 0.18 per frame.
                 Face(TargetPos, 1f - Mathf.Exp(-12f * dt));
-                // Sight loss starts counting fresh for each chase.
-                if (_stateTime > 1.2f) { _noSight = 0f; Enter(FredState.Chase); }
+                // Sight loss and progress start counting fresh for each chase.
+                if (_stateTime > 1.2f) { _noSight = 0f; _lastFlat = float.MaxValue; Enter(FredState.Chase); }
                 break;
 
             case FredState.Chase:
             {
-                if (!HasTarget) { _target = null; _prey = null; if (_offMesh) JumpDown(_e.transform.position); Enter(FredState.Investigate); break; }
+                if (!HasTarget) { _goal = _lastSeen; _target = null; _prey = null; if (_offMesh) JumpDown(_e.transform.position); Enter(FredState.Investigate); break; }
                 if (_prey != null) Sense(dt); // keep reading the meter so a hider cannot stop the chase
                 if (_e.State != FredState.Chase) break; // the meter switched focus to a survivor
                 Vector3 tp = TargetPos;

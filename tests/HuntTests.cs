@@ -76,6 +76,22 @@ public class HuntTests
     }
 
     [Fact]
+    public void ALaterChaseLeapsOntoALedgeOnlyWhenItStalls()
+    {
+        World.Spawn(Spot);
+        Assert.NotEqual(float.MaxValue, Until(FredState.Kill, 5f));   // the first chase ends beside the player
+        // The next level's player stands on a 3 m box, 8 m away on the flat.
+        PlayerAvatar player = World.Spawn(Spot, new Vector3(0f, 3f, 2f));
+        World.Wall(player, new Vector3(0f, 1.5f, 2f), new Vector3(1f, 3f, 1f));
+        Until(FredState.Chase, 3f);
+        // Closing in counts as progress; he leaps once the path stalls within 1.2 m.
+        Assert.NotEqual(float.MaxValue, World.RunUntil(() => World.Fred.transform.position.y > 0.01f, 3f));
+        Vector3 gap = World.Fred.transform.position - player.transform.position;
+        gap.y = 0f;
+        Assert.InRange(gap.magnitude, 1f, 1.3f);
+    }
+
+    [Fact]
     public void HeChasesASpawnedMonsterAndHurtsItAtTheImpactTime()
     {
         // The player is far behind the monster, out of his sight.
