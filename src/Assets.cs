@@ -44,7 +44,7 @@ namespace NightmareFredbear
         public static readonly string[] SoundKeys = { "step", "stomp", "servo", "hum", "aggro", "laugh",
                                                       "growl", "bite", "crunch", "slam", "scream", "spotted", "run" };
  
-        public static System.Collections.IEnumerator Load()
+        public static IEnumerator Load()
         {
             try
             {
@@ -73,7 +73,7 @@ namespace NightmareFredbear
             _j = JObject.Parse(System.Text.Encoding.UTF8.GetString(b, 20, jsonLen));
             int off = 20 + jsonLen;
             _bin = new byte[(int)BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(off, 4))];
-            System.Buffer.BlockCopy(b, off + 8, _bin, 0, _bin.Length);
+            Buffer.BlockCopy(b, off + 8, _bin, 0, _bin.Length);
         }
  
         static void LoadModel(string path)
@@ -191,7 +191,7 @@ namespace NightmareFredbear
             // The bounds follow the animated bones, so poses that reach outside the bind pose are
             // not culled.
             smr.updateWhenOffscreen = true;
-            smr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
+            smr.shadowCastingMode = ShadowCastingMode.On;
         }
  
         static Material MakeMaterial(int index)
@@ -224,7 +224,7 @@ namespace NightmareFredbear
             int img = (int)_j["textures"][texIndex]["source"];
             var bv = _j["bufferViews"][(int)_j["images"][img]["bufferView"]];
             int off = (int)(bv["byteOffset"] ?? 0); int len = (int)bv["byteLength"];
-            var data = new byte[len]; System.Buffer.BlockCopy(_bin, off, data, 0, len);
+            var data = new byte[len]; Buffer.BlockCopy(_bin, off, data, 0, len);
             // The 2x2 size is replaced by the image's own size when it loads.
             var tex = new Texture2D(2, 2, TextureFormat.RGBA32, true);
             ImageConversion.LoadImage(tex, data);
@@ -257,10 +257,10 @@ namespace NightmareFredbear
                     {
                         5126 => BitConverter.ToSingle(_bin, o),
                         5125 => BitConverter.ToUInt32(_bin, o),
-                        5123 => BitConverter.ToUInt16(_bin, o) is var u && norm ? u / 65535f : BitConverter.ToUInt16(_bin, o),
-                        5122 => BitConverter.ToInt16(_bin, o) is var s && norm ? Mathf.Max(s / 32767f, -1f) : BitConverter.ToInt16(_bin, o),
-                        5121 => _bin[o] is var b && norm ? b / 255f : _bin[o],
-                        _ => (sbyte)_bin[o] is var sb && norm ? Mathf.Max(sb / 127f, -1f) : (sbyte)_bin[o]
+                        5123 => norm ? BitConverter.ToUInt16(_bin, o) / 65535f : BitConverter.ToUInt16(_bin, o),
+                        5122 => norm ? Mathf.Max(BitConverter.ToInt16(_bin, o) / 32767f, -1f) : BitConverter.ToInt16(_bin, o),
+                        5121 => norm ? _bin[o] / 255f : _bin[o],
+                        _ => norm ? Mathf.Max((sbyte)_bin[o] / 127f, -1f) : (sbyte)_bin[o]
                     };
                     result[i * comps + c] = v;
                 }
