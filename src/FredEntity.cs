@@ -246,11 +246,11 @@ sealed class FredEntity : MonoBehaviour
         // keep the facing they had.
         if (!Remote && State != FredState.Kill && State != FredState.Aggro && flatVel.sqrMagnitude > 0.04f)
             transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(flatVel),
-                1f - Mathf.Exp(-((State == FredState.Chase) ? 10f : 4f) * dt));   // chase turns faster than the walk
+                1f - Mathf.Exp(-(State == FredState.Chase ? 10f : 4f) * dt));   // chase turns faster than the walk
 
         Lights(dt);
         // Chase loop only while actually moving: he does not sprint on the spot
-        bool chasing = State == FredState.Chase && new Vector3(Velocity.x, 0f, Velocity.z).sqrMagnitude > 0.25f;
+        bool chasing = State == FredState.Chase && flatVel.sqrMagnitude > 0.25f;
         if (chasing && !_run.isPlaying && _run.clip != null) _run.Play();
         // Fades in at 6 per second and out at 2 per second.
         _run.volume = Mathf.MoveTowards(_run.volume, chasing ? Plugin.Volume.Value : 0f, (chasing ? 6f : 2f) * dt);
