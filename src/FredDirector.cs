@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using HarmonyLib;
@@ -270,7 +269,7 @@ internal sealed class FredDirector : MonoBehaviour
 
         // The tiny forward offset keeps the look vector from being zero when the first survivor
         // stands exactly on the spawn spot.
-        Quaternion rot = Quaternion.LookRotation((Flat(alive[0].transform.position - spot)).normalized + Vector3.forward * 0.001f);
+        Quaternion rot = Quaternion.LookRotation(Flat(alive[0].transform.position - spot).normalized + Vector3.forward * 0.001f);
 
         if (_e != null) Object.Destroy(_e.gameObject);
 
@@ -371,7 +370,7 @@ internal sealed class FredDirector : MonoBehaviour
                 // is about 0.18 per frame.
                 Face(TargetPos, 1f - Mathf.Exp(-12f * dt));
                 // Sight loss and progress start counting fresh for each chase.
-                if (_stateTime > 1.2f) { _noSight = 0f; _lastFlat = float.MaxValue; Enter(FredState.Chase); }
+                if (_stateTime > FredEntity.ScreamTime) { _noSight = 0f; _lastFlat = float.MaxValue; Enter(FredState.Chase); }
                 break;
 
             case FredState.Chase:
@@ -621,8 +620,8 @@ internal sealed class FredDirector : MonoBehaviour
     private void KillMonster(Enemy m)
     {
         Stop();
-        int idx = UnityEngine.Random.Range(0, 2);
-        Quaternion rot = Quaternion.LookRotation((Flat(Center(m) - _e.transform.position)).normalized + _e.transform.forward * 0.001f);
+        int idx = UnityEngine.Random.Range(0, FredEntity.KillClips.Length);
+        Quaternion rot = Quaternion.LookRotation(Flat(Center(m) - _e.transform.position).normalized + _e.transform.forward * 0.001f);
         _e.transform.rotation = rot;
         _stateTime = 0f;
 
@@ -831,8 +830,8 @@ internal sealed class FredDirector : MonoBehaviour
     private void Kill(PlayerAvatar victim)
     {
         Stop();
-        int idx = UnityEngine.Random.Range(0, 2);
-        Quaternion rot = Quaternion.LookRotation((Flat(victim.transform.position - _e.transform.position)).normalized + _e.transform.forward * 0.001f);
+        int idx = UnityEngine.Random.Range(0, FredEntity.KillClips.Length);
+        Quaternion rot = Quaternion.LookRotation(Flat(victim.transform.position - _e.transform.position).normalized + _e.transform.forward * 0.001f);
         _e.transform.rotation = rot;
         _stateTime = 0f;
 
