@@ -142,7 +142,7 @@ internal sealed class FredDirector : MonoBehaviour
 
     private static int ViewId(PlayerAvatar p) => p != null && p.photonView != null ? p.photonView.ViewID : -1;
 
-    /// <summary>Where Fredbear looks, written in every client's LateUpdate.</summary>
+    /// <summary>Where Fredbear looks, set in every client's Update and read in his LateUpdate.</summary>
     private Vector3? LookPoint()
     {
         if (_e == null || (_e.State != FredState.Aggro && _e.State != FredState.Chase)) return null;
@@ -167,7 +167,7 @@ internal sealed class FredDirector : MonoBehaviour
         _e.Remote = true;
         _e.NetPos = pos;
         _e.NetRot = rot;
-        // The kill animation is started by FredNet.ReceiveKill once per broadcast.
+        // The kill animation is started by FredNet's kill event once per broadcast.
         if (s != FredState.Kill) _e.SetState(s);
     }
 
@@ -176,7 +176,7 @@ internal sealed class FredDirector : MonoBehaviour
     {
         if (!FredNet.IsHost || _level == null) return;
         _rolled = _active = true;
-        Spawn(primeNearPlayer: true);
+        Spawn(nearPlayer: true);
     }
 
     // ---------- host side ----------
@@ -217,16 +217,16 @@ internal sealed class FredDirector : MonoBehaviour
         Broadcast();
     }
 
-    private void Spawn(bool primeNearPlayer)
+    private void Spawn(bool nearPlayer)
     {
         List<PlayerAvatar> alive = Alive();
         if (alive.Count == 0 || _points.Count == 0) return;
 
-        // Start the prime run near a survivor so they actually see it, later ones far away.
+        // A forced spawn starts near a survivor so they actually see it; the others start far away.
         Vector3 spot = Vector3.zero;
         bool found = false;
 
-        if (primeNearPlayer)
+        if (nearPlayer)
         {
             for (int a = 0; a < 40 && !found; a++)
             {
@@ -275,7 +275,7 @@ internal sealed class FredDirector : MonoBehaviour
 
         NavMeshAgent templateAgent = Object.FindAnyObjectByType<NavMeshAgent>();
         _e = FredEntity.Create(spot, rot);
-        _e.gameObject.SetActive(false); // configure the agent before OnEnable runs BeginSpawn
+        _e.gameObject.SetActive(false); // configure the agent before it is enabled
         _agent = _e.gameObject.AddComponent<NavMeshAgent>();
         if (templateAgent != null) _agent.agentTypeID = templateAgent.agentTypeID;
         // The radius is divided by Scale.
